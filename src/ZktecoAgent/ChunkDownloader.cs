@@ -14,10 +14,9 @@ public static class ChunkDownloader
 {
     private const long Chunk = 1L << 20; // 1 MiB
 
-    private static readonly HttpClient Http = new(new SocketsHttpHandler
+    private static readonly HttpClient Http = new(new HttpClientHandler
     {
         AllowAutoRedirect = true,
-        ConnectTimeout = TimeSpan.FromSeconds(30),
         MaxConnectionsPerServer = 16,
     })
     {
@@ -52,14 +51,14 @@ public static class ChunkDownloader
             }
         }
 
-        await using (var create = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        using (var create = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
             if (create.Length != total) create.SetLength(total); // resume-safe
         }
 
         var queue = new Queue<int>(Enumerable.Range(0, chunkCount).Where(i => !done[i]));
         var gate = new object();
-        await using var fs = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None);
+        using var fs = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None);
         long have = Enumerable.Range(0, chunkCount).Where(i => done[i]).Sum(i => Math.Min(Chunk, total - i * Chunk));
 
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -92,7 +91,7 @@ public static class ChunkDownloader
                         using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stop.Token);
                         if (resp.StatusCode != HttpStatusCode.PartialContent)
                             throw new HttpRequestException($"range request on non-resumable server (HTTP {(int)resp.StatusCode})");
-                        await using var rs = await resp.Content.ReadAsStreamAsync(stop.Token);
+                        using var rs = await resp.Content.ReadAsStreamAsync(stop.Token);
                         var buf = new byte[256 << 10];
                         int off = 0, n;
                         while (off < len && (n = await rs.ReadAsync(new Memory<byte>(buf, 0, (int)Math.Min(buf.Length, len - off)), stop.Token)) > 0)

@@ -33,7 +33,7 @@ public sealed class DatabaseClient
             await using var conn = new NpgsqlConnection(
                 BuildConnectionString(host, port, database, username, password));
             await conn.OpenAsync();
-            await using var cmd = new NpgsqlCommand("SELECT 1", conn);
+            using var cmd = new NpgsqlCommand("SELECT 1", conn);
             await cmd.ExecuteScalarAsync();
             return (true, "Connected");
         }
@@ -62,7 +62,7 @@ public sealed class DatabaseClient
                 BuildConnectionString(host, port, database, username, password));
             await conn.OpenAsync();
 
-            await using var cmd = new NpgsqlCommand(@"INSERT INTO zkteco_attendance_logs
+            using var cmd = new NpgsqlCommand(@"INSERT INTO zkteco_attendance_logs
                     (device_sn, pin, check_time, check_type, verify_type, work_code, raw_line, employee_id)
                   VALUES (@device_sn, @pin, @check_time, @check_type, @verify_type, @work_code, @raw_line,
                     (SELECT id FROM users WHERE device_id = @pin LIMIT 1))
@@ -121,7 +121,7 @@ public sealed class DatabaseClient
                 BuildConnectionString(host, port, database, username, password));
             await conn.OpenAsync();
 
-            await using var cmd = new NpgsqlCommand(
+            using var cmd = new NpgsqlCommand(
                 "SELECT device_id, full_name FROM users WHERE device_id IS NOT NULL AND device_id != ''", conn);
             await using var reader = await cmd.ExecuteReaderAsync();
             var employees = new List<TenantEmployee>();
@@ -151,7 +151,7 @@ public sealed class DatabaseClient
                 BuildConnectionString(host, port, database, username, password));
             await conn.OpenAsync();
 
-            await using var cmd = new NpgsqlCommand(
+            using var cmd = new NpgsqlCommand(
                 "UPDATE users SET full_name = @full_name WHERE device_id = @pin", conn);
             cmd.Parameters.Add("full_name", NpgsqlDbType.Varchar).Value = fullName;
             cmd.Parameters.Add("pin", NpgsqlDbType.Varchar).Value = pin;

@@ -181,10 +181,10 @@ public static class AgentUpdater
 
         using (var sha = SHA256.Create())
         {
-            await using var fs = File.OpenRead(tmp);
+            using var fs = File.OpenRead(tmp);
             // ToHexString gives uppercase, so the comparison ignores case. An empty expected hash
             // skips verification.
-            var hex = Convert.ToHexString(await sha.ComputeHashAsync(fs));
+            var hex = Convert.ToHexString(sha.ComputeHash(fs));
             // A mismatching file must not be staged.
             if (!string.IsNullOrEmpty(asset.SHA256) &&
                 !hex.Equals(asset.SHA256, StringComparison.OrdinalIgnoreCase))

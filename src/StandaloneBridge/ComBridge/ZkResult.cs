@@ -12,6 +12,6 @@ public sealed class ZkResult<T>
     public int? errorCode { get; private init; }
 
     public static ZkResult<T> Success(T data) => new() { ok = true, data = data };
-    public static ZkResult<T> Failure(string error, int errorCode) =>
+    public static ZkResult<T> Failure(string error, int errorCode = 0) =>
         new() { ok = false, error = error, errorCode = errorCode };
 }

@@ -52,6 +52,8 @@ public sealed class CardPanel : Panel
     }
 }
 
+public enum PillKind { Primary, Secondary, Danger, Ghost, Flat }
+
 /// <summary>
 /// An owner-drawn pill-shaped button; colour distinguishes priority
 /// (primary/danger/ghost/flat/secondary).
@@ -294,5 +296,59 @@ public sealed class StatusChip : FlowLayoutPanel
         using var path = Theme.RoundedPath(rect, Math.Min(Height / 2, 16));
         using (var fill = new SolidBrush(_fill)) g.FillPath(fill, path);
         using (var pen = new Pen(_border)) g.DrawPath(pen, path);
+    }
+}
+
+/// <summary>
+/// An owner-drawn on/off switch: an accent track with a white knob on the right when on, a grey
+/// track with the knob on the left when off. A click flips it.
+/// </summary>
+public sealed class ToggleSwitch : Control
+{
+    private bool _checked;
+
+    public ToggleSwitch()
+    {
+        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
+        Size = new Size(40, 22);
+        Cursor = Cursors.Hand;
+    }
+
+    public event EventHandler? CheckedChanged;
+
+    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+    public bool Checked
+    {
+        get => _checked;
+        set
+        {
+            if (_checked == value) return;
+            _checked = value;
+            Invalidate();
+            CheckedChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    protected override void OnClick(EventArgs e)
+    {
+        Checked = !Checked;
+        base.OnClick(e);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        // Corners outside the track show the parent's colour.
+        g.Clear(Parent?.BackColor ?? Theme.Card);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
+        using (var path = Theme.RoundedPath(rect, Height / 2))
+        using (var track = new SolidBrush(_checked ? Theme.AccentSolid : Color.FromArgb(209, 213, 219)))
+            g.FillPath(track, path);
+        // The knob sits 3 px inside the track, at its right end when on.
+        int knob = Height - 6;
+        int x = _checked ? Width - knob - 4 : 3;
+        using var white = new SolidBrush(Color.White);
+        g.FillEllipse(white, x, 3, knob, knob);
     }
 }

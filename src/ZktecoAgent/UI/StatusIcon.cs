@@ -3,6 +3,8 @@ using System.Drawing.Drawing2D;
 
 namespace ZktecoAgent.UI;
 
+public enum DeviceState { Online, Offline, Error, Pending, Unknown }
+
 /// <summary>
 /// The agent's device status icons - green check, red X and amber clock -
 /// drawn as geometric primitives on a filled circle.
