@@ -28,7 +28,7 @@ public sealed class DeviceSession
         var password = request.password?.Trim() ?? "";
         int commKey = 0;
         if (password.Length > 0 && !int.TryParse(password, out commKey))
-            return ZkResult<bool>.Failure("The comm password must be the device's numeric comm key");
+            return ZkResult<bool>.Failure("The comm password must be a number (the comm key)");
         if (_connected)
         {
             zk.Disconnect();
