@@ -4,10 +4,8 @@ using StandaloneBridge.Models;
 namespace ZktecoAgent.Tests;
 
 /// <summary>
-/// DeviceSession on the driver stand-in, whose devices are files in ZK_DEVICES_DIR. Tests that set
-/// that variable share this collection, so they never run at the same time.
+/// DeviceSession on the driver stand-in, whose devices are files in ZK_DEVICES_DIR.
 /// </summary>
-[Collection("ZK_DEVICES_DIR")]
 public sealed class DeviceSessionTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "zkdev-" + Guid.NewGuid().ToString("N"));

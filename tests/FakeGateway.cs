@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 
+// Tests share one config folder and key store (below), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZktecoAgent.Tests;
 
 /// <summary>
