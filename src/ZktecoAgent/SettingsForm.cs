@@ -543,8 +543,16 @@ public sealed class SettingsForm : Form
 
     private void ExitClick( object? sender, EventArgs e )
     {
-        ExitRequested?.Invoke();
         Close();
+        // Raised once this dialog's own loop has ended: under Mono a quit posted inside a modal
+        // loop ends only the dialog, and the agent would keep running without its icon.
+        System.Windows.Forms.Timer later = new() { Interval = 1 };
+        later.Tick += ( _, _ ) =>
+        {
+            later.Dispose();
+            ExitRequested?.Invoke();
+        };
+        later.Start();
     }
 
     // ── Logs ─────────────────────────────────────────────────────────────

@@ -352,5 +352,10 @@ internal sealed class ShutdownListenerWindow : NativeWindow, IDisposable
         }
     }
 
-    public void Dispose() => DestroyHandle();
+    public void Dispose()
+    {
+        // Mono's X11 backend takes every window for a control's and throws on a plain NativeWindow;
+        // the window then goes with the process.
+        try { DestroyHandle(); } catch (InvalidCastException) { }
+    }
 }
