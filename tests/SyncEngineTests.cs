@@ -131,4 +131,19 @@ public sealed class SyncEngineTests : IDisposable
         Assert.Contains("\"logs\": []", file);
         Assert.Equal(0, _device.SyncedLogCount);
     }
+
+    [Fact]
+    public async Task A_punch_made_during_the_sync_is_not_cleared_and_goes_up_next_sync()
+    {
+        WriteDevice(3);
+        _device.ClearLogsAfterSync = true;
+        // An employee punches once the push is done, while the names sync.
+        bool punched = false;
+        _engine.DeviceStatusChanged += _ => { if (!punched) { punched = true; WriteDevice(4); } };
+
+        Assert.Equal(new[] { 3 }, await SyncAsync());
+        Assert.Contains("08:03:00", File.ReadAllText(DeviceFile));
+        Assert.Equal(new[] { 1 }, await SyncAsync());
+        Assert.Contains("\"logs\": []", File.ReadAllText(DeviceFile));
+    }
 }

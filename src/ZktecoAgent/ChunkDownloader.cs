@@ -83,6 +83,7 @@ public static class ChunkDownloader
                 // failure surfaces as a real error instead of an indefinite silent stall.
                 for (int attempt = 1; ; attempt++)
                 {
+                    int off = 0;
                     try
                     {
                         using var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -93,7 +94,7 @@ public static class ChunkDownloader
                             throw new HttpRequestException($"range request on non-resumable server (HTTP {(int)resp.StatusCode})");
                         using var rs = await resp.Content.ReadAsStreamAsync(stop.Token);
                         var buf = new byte[256 << 10];
-                        int off = 0, n;
+                        int n;
                         while (off < len && (n = await rs.ReadAsync(new Memory<byte>(buf, 0, (int)Math.Min(buf.Length, len - off)), stop.Token)) > 0)
                         {
                             // All workers share one stream, so position it at this chunk's
@@ -116,6 +117,8 @@ public static class ChunkDownloader
                     }
                     catch (Exception ex)
                     {
+                        // The retry reads the chunk from its start, so this attempt's bytes leave progress.
+                        lock (gate) { have -= off; }
                         if (attempt >= maxChunkAttempts)
                             throw new HttpRequestException(
                                 $"Chunk {i} failed after {attempt} attempts: {ex.Message}", ex);

@@ -751,46 +751,56 @@ public sealed class DeviceEditForm : Form
 
         _actionResult.ForeColor = Theme.TextMuted;
         _actionResult.Text = "Download Users Data…";
-        // The users are read before asking for a file name, so a failed read never opens the save
-        // dialog.
-        ZkResult<List<StandaloneBridge.Models.UserEntry>> result = await _session.GetUsersAsync();
-        if (!result.ok)
+        try
         {
+            // The users are read before asking for a file name, so a failed read never opens the save
+            // dialog.
+            ZkResult<List<StandaloneBridge.Models.UserEntry>> result = await _session.GetUsersAsync();
+            if (!result.ok)
+            {
+                _actionResult.ForeColor = Theme.Danger;
+                _actionResult.Text = "Download Users Data failed — " + result.error;
+                return;
+            }
+
+            using SaveFileDialog dialog = new()
+            {
+                FileName = _name.Text.Trim() + "_users.csv",
+                Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*",
+            };
+            if (dialog.ShowDialog(this) != DialogResult.OK)
+            {
+                _actionResult.ForeColor = Theme.TextMuted;
+                _actionResult.Text = "Cancelled.";
+                return;
+            }
+
+            var sb = new System.Text.StringBuilder();
+            // Column order here must match the order of values written for each user below.
+            sb.AppendLine("EnrollNumber,Name,Password,Privilege,Enabled,CardNumber");
+            // Text fields go through CsvEscape: a,b becomes "a,b" and 5"x becomes "5""x"; a missing
+            // card number is written as an empty field.
+            foreach (StandaloneBridge.Models.UserEntry u in result.data!)
+                sb.AppendLine(string.Join(",",
+                    u.enrollNumber,
+                    CsvEscape(u.name),
+                    CsvEscape(u.password),
+                    u.privilege,
+                    u.enabled,
+                    CsvEscape(u.cardNumber ?? "")));
+            // This replaces any existing file of that name; SaveFileDialog asks before overwriting by
+            // default.
+            File.WriteAllText(dialog.FileName, sb.ToString());
+            _actionResult.ForeColor = Theme.Success;
+            _actionResult.Text = $"Saved {result.data.Count} user(s) to {dialog.FileName}";
+        }
+        catch (Exception ex)
+        {
+            // A locked or unwritable file, or a read that throws, is reported here instead of
+            // escaping the async void handler.
             _actionResult.ForeColor = Theme.Danger;
-            _actionResult.Text = "Download Users Data failed — " + result.error;
-            return;
+            _actionResult.Text = "Download Users Data failed — " + ex.Message;
         }
-
-        using SaveFileDialog dialog = new()
-        {
-            FileName = _name.Text.Trim() + "_users.csv",
-            Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*",
-        };
-        if (dialog.ShowDialog(this) != DialogResult.OK)
-        {
-            _actionResult.ForeColor = Theme.TextMuted;
-            _actionResult.Text = "Cancelled.";
-            return;
-        }
-
-        var sb = new System.Text.StringBuilder();
-        // Column order here must match the order of values written for each user below.
-        sb.AppendLine("EnrollNumber,Name,Password,Privilege,Enabled,CardNumber");
-        // Text fields go through CsvEscape: a,b becomes "a,b" and 5"x becomes "5""x"; a missing
-        // card number is written as an empty field.
-        foreach (StandaloneBridge.Models.UserEntry u in result.data!)
-            sb.AppendLine(string.Join(",",
-                u.enrollNumber,
-                CsvEscape(u.name),
-                CsvEscape(u.password),
-                u.privilege,
-                u.enabled,
-                CsvEscape(u.cardNumber ?? "")));
-        // This replaces any existing file of that name; SaveFileDialog asks before overwriting by
-        // default.
-        File.WriteAllText(dialog.FileName, sb.ToString());
-        _actionResult.ForeColor = Theme.Success;
-        _actionResult.Text = $"Saved {result.data.Count} user(s) to {dialog.FileName}";
     }
 
     /// <summary>Minimal CSV field escaping — quotes the field if it needs it.</summary>

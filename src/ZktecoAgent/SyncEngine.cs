@@ -13,7 +13,7 @@ public sealed class SyncEngine : IDisposable
 {
     private readonly AgentConfig _config;
     private System.Threading.Timer? _timer;
-    private volatile bool _tickInProgress;
+    private int _tickInProgress;
 
     /// <summary>Raised after a device's status/sync metadata changes. May fire on a background thread.</summary>
     public event Action<DeviceConfig>? DeviceStatusChanged;
@@ -62,20 +62,23 @@ public sealed class SyncEngine : IDisposable
     {
         // The session is removed before it disconnects, so the next sync builds a new session with
         // the current settings.
-        if (_sessions.Remove(deviceId, out var session))
+        lock (_sessions)
         {
-            _ = session.DisconnectAsync();
+            if (_sessions.Remove(deviceId, out var session))
+            {
+                _ = session.DisconnectAsync();
+            }
         }
     }
 
     private async Task TickAsync()
     {
         // A manual Sync Now that arrives during a running tick also returns here without syncing.
-        if (_tickInProgress)
+        // The check and the set are one atomic step, so a timer tick and Sync Now can't both pass.
+        if (Interlocked.Exchange(ref _tickInProgress, 1) == 1)
         {
             return;
         }
-        _tickInProgress = true;
         try
         {
             // A sync needs either a tenant database connection or a gateway URL.
@@ -110,18 +113,22 @@ public sealed class SyncEngine : IDisposable
         finally
         {
             // This is reset in finally so an exception in a tick cannot block every later tick.
-            _tickInProgress = false;
+            Volatile.Write(ref _tickInProgress, 0);
         }
     }
 
     public DeviceSession GetOrCreateSession(string deviceId)
     {
-        if (!_sessions.TryGetValue(deviceId, out var session))
+        // The UI thread (ResetDevice) and the sync tick both reach the map.
+        lock (_sessions)
         {
-            session = new DeviceSession(_sta);
-            _sessions[deviceId] = session;
+            if (!_sessions.TryGetValue(deviceId, out var session))
+            {
+                session = new DeviceSession(_sta);
+                _sessions[deviceId] = session;
+            }
+            return session;
         }
-        return session;
     }
 
     private async Task SyncDeviceAsync(DeviceConfig device)
@@ -270,11 +277,12 @@ public sealed class SyncEngine : IDisposable
             }
 
             // After a successful push, optionally wipe the device's stored logs (per-device
-            // toggle) and reset the watermark. Skipped while awaiting assignment.
+            // toggle) and reset the watermark. Skipped while awaiting assignment, and while the
+            // device holds punches recorded since the fetch: those are pushed first, next sync.
             if (device.ClearLogsAfterSync && logs.Count > 0 && !pendingAssignment)
             {
-                var clearResult = await session.ClearLogsAsync();
-                if (clearResult.ok)
+                var current = await session.GetLogsAsync();
+                if (current.ok && current.data?.Count == logs.Count && (await session.ClearLogsAsync()).ok)
                 {
                     device.SyncedLogCount = 0;
                     device.SyncedLogLastKey = null;
@@ -403,6 +411,11 @@ public sealed class SyncEngine : IDisposable
     public void Dispose()
     {
         Stop();
+        // The disconnects are queued before the dispatcher stops, which still runs queued work.
+        lock (_sessions)
+        {
+            foreach (var session in _sessions.Values) _ = session.DisconnectAsync();
+        }
         _sta.Dispose();
     }
 }

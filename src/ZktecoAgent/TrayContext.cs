@@ -55,6 +55,9 @@ public sealed class TrayContext : ApplicationContext
         menu.Items.Add(_registerDriverMenuItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitApp());
+        // The strip's handle is made here on the UI thread, so InvokeRequired is true on the sync
+        // thread even before the menu is first opened.
+        _ = menu.Handle;
 
         _trayIcon = new NotifyIcon
         {
@@ -285,7 +288,7 @@ public sealed class TrayContext : ApplicationContext
             ShowBalloon(
                 "ralbeVik Agent",
                 ok ? "ZKTeco driver registered successfully." : "ZKTeco driver registration failed — see the Logs page in Settings.",
-                ToolTipIcon.Warning);
+                ok ? ToolTipIcon.Info : ToolTipIcon.Warning);
         }
         finally
         {
@@ -306,8 +309,8 @@ public sealed class TrayContext : ApplicationContext
 
     private void ExitApp()
     {
-        // Shutdown delivers both WM_QUERYENDSESSION and WM_ENDSESSION, and Exit can also come from
-        // the menu or Settings. Only the first call proceeds.
+        // Exit can come from the menu, Settings or the end of the Windows session. Only the first
+        // call proceeds.
         if (_exiting)
         {
             return;
@@ -343,10 +346,10 @@ internal sealed class ShutdownListenerWindow : NativeWindow, IDisposable
 
     protected override void WndProc(ref Message m)
     {
-        // Default handling runs first. Either end-session message triggers exit; ExitApp ignores
-        // repeated calls.
+        // Default handling runs first. Only WM_ENDSESSION with a nonzero wParam, the session really
+        // ending, triggers exit: after WM_QUERYENDSESSION another program may still cancel it.
         base.WndProc(ref m);
-        if (m.Msg == WM_QUERYENDSESSION || m.Msg == WM_ENDSESSION)
+        if (m.Msg == WM_ENDSESSION && m.WParam != IntPtr.Zero)
         {
             _onShutdown();
         }
