@@ -116,7 +116,7 @@ public sealed class DeviceControlForm : Form
         AddOuter(headerGrid);
 
         // Card grid: 3 short cards per row
-        var headerGrid2 = new TableLayoutPanel
+        var cardGrid = new TableLayoutPanel
         {
             ColumnCount = 3,
             RowCount = 1,
@@ -124,8 +124,8 @@ public sealed class DeviceControlForm : Form
             Anchor = AnchorStyles.Left | AnchorStyles.Right,
             Margin = new Padding(0)
         };
-        for (var c = 0; c < 3; c++) headerGrid2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
-        headerGrid2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        for (var c = 0; c < 3; c++) cardGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
+        cardGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         var dateTimeCard = Card("⏰  DATE & TIME",
             "Set the device clock to this PC's time.",
@@ -139,12 +139,12 @@ public sealed class DeviceControlForm : Form
         // Card's default margin, so there is no gap after it.
         dateTimeCard.Margin = clearAdminCard.Margin = new Padding(0, 0, 12, 12);
 
-        headerGrid2.Controls.Add(dateTimeCard, 0, 0);
-        headerGrid2.Controls.Add(clearAdminCard, 1, 0);
-        headerGrid2.Controls.Add(clearLogsCard, 2, 0);
+        cardGrid.Controls.Add(dateTimeCard, 0, 0);
+        cardGrid.Controls.Add(clearAdminCard, 1, 0);
+        cardGrid.Controls.Add(clearLogsCard, 2, 0);
         EqualHeights(dateTimeCard, clearAdminCard, clearLogsCard);
 
-        AddOuter(headerGrid2);
+        AddOuter(cardGrid);
 
         AddOuter(Card("👥  USERS SAMPLE",
             "Export or import the device's user list (enroll #, name, privilege, card) as a CSV file.",
@@ -688,9 +688,9 @@ public sealed class DeviceControlForm : Form
         // When both are configured the gateway wins, and PullNamesClick follows the same order.
         if (HasGateway)
         {
-            var (ok, tableFound, error, list) = await _gateway.GetEmployeesAsync(_config.GatewayUrl, sn);
+            var (ok, assigned, error, list) = await _gateway.GetEmployeesAsync(_config.GatewayUrl, sn);
             if (!ok) return "Gateway error: " + error;
-            if (!tableFound) return "This device isn't assigned to a company in attendance-portal.example yet.";
+            if (!assigned) return "This device isn't assigned to a company in attendance-portal.example yet.";
             employees = list;
         }
         else if (HasDirectDb)
@@ -759,11 +759,11 @@ public sealed class DeviceControlForm : Form
             bool success, matched;
             if (HasGateway)
             {
-                (success, var tableFound, matched, _) = await _gateway.UpdateEmployeeNameAsync(
+                (success, var assigned, matched, _) = await _gateway.UpdateEmployeeNameAsync(
                     _config.GatewayUrl, sn, u.enrollNumber.ToString(), u.name);
                 // An unassigned device ends the whole pull at the first user that reports it.
                 // Updates already sent are not rolled back.
-                if (success && !tableFound) return "This device isn't assigned to a company in attendance-portal.example yet.";
+                if (success && !assigned) return "This device isn't assigned to a company in attendance-portal.example yet.";
             }
             else
             {

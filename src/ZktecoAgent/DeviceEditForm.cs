@@ -335,13 +335,13 @@ public sealed class DeviceEditForm : Form
     /// <summary>The "Add Device" title with its device icon.</summary>
     private Control BuildHeader( bool isNew )
     {
-        RoundedInfoBox device = new()
+        RoundedInfoBox icon = new()
         {
             Size = new Size( 44, 44 ),
             Padding = new Padding( 4 ),
             Margin = new Padding( 0, 0, 12, 0 ),
         };
-        device.Controls.Add( new Label
+        icon.Controls.Add( new Label
         {
             Text = isNew ? "➕" : "🖥️",
             Font = Theme.Heading,
@@ -372,7 +372,7 @@ public sealed class DeviceEditForm : Form
         };
         header.ColumnStyles.Add( new ColumnStyle( SizeType.AutoSize ) );
         header.ColumnStyles.Add( new ColumnStyle( SizeType.AutoSize ) );
-        header.Controls.Add( device, 0, 0 );
+        header.Controls.Add( icon, 0, 0 );
         header.Controls.Add( title, 1, 0 );
         return header;
     }

@@ -82,10 +82,10 @@ public sealed class SyncEngine : IDisposable
         try
         {
             // A sync needs either a tenant database connection or a gateway URL.
-            bool hasConnection = !string.IsNullOrWhiteSpace(_config.DbHost)
-                              && !string.IsNullOrWhiteSpace(_config.DbName);
-            bool cloudLogin = !string.IsNullOrWhiteSpace(_config.GatewayUrl);
-            if (!hasConnection && !cloudLogin)
+            bool hasDirectDb = !string.IsNullOrWhiteSpace(_config.DbHost)
+                            && !string.IsNullOrWhiteSpace(_config.DbName);
+            bool hasGateway = !string.IsNullOrWhiteSpace(_config.GatewayUrl);
+            if (!hasDirectDb && !hasGateway)
             {
                 AppLog.Info("Sync skipped — no database connection or gateway URL configured");
                 return;
@@ -311,8 +311,8 @@ public sealed class SyncEngine : IDisposable
             if (!string.IsNullOrWhiteSpace(_config.GatewayUrl))
             {
                 // Gateway mode: names come from the gateway.
-                var (ok, attConfigured, _, byGateway) = await _gateway.GetEmployeesAsync(_config.GatewayUrl, serialNumber);
-                if (!ok || !attConfigured)
+                var (ok, assigned, _, byGateway) = await _gateway.GetEmployeesAsync(_config.GatewayUrl, serialNumber);
+                if (!ok || !assigned)
                 {
                     return; // nothing to sync for this device
                 }
