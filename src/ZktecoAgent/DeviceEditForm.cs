@@ -54,11 +54,11 @@ public sealed class DeviceEditForm : Form
     private readonly bool _isNew;
     public DeviceConfig Device { get; }
 
-    private readonly StandaloneBridge.ComBridge.StaDispatcher _sta = new();
+    private readonly StaDispatcher _sta = new();
     /// <summary>
     /// Null until the first connection test.
     /// </summary>
-    private StandaloneBridge.ComBridge.DeviceSession? _session;
+    private DeviceSession? _session;
 
     public DeviceEditForm( DeviceConfig device, bool isNew )
     {
@@ -626,7 +626,7 @@ public sealed class DeviceEditForm : Form
     /// the manual "Test Connection" button and the automatic run when editing an
     /// existing device.
     /// </summary>
-    private async System.Threading.Tasks.Task TestConnectionAsync()
+    private async Task TestConnectionAsync()
     {
         _testButton.Enabled = false;
         _testResult.Visible = true;
@@ -641,10 +641,10 @@ public sealed class DeviceEditForm : Form
         {
             // One session per dialog: later tests reconnect through the same one, and the action
             // buttons use it too.
-            _session ??= new StandaloneBridge.ComBridge.DeviceSession(_sta);
+            _session ??= new DeviceSession(_sta);
             // The test uses the values currently in the form, not the saved Device, so unsaved
             // edits can be tried before OK.
-            ZkResult<bool> connected = await _session.ConnectAsync(new StandaloneBridge.Models.ConnectRequest { ip = _ip.Text.Trim(), port = (int)_port.Value, password = _password.Text });
+            ZkResult<bool> connected = await _session.ConnectAsync(new ConnectRequest { ip = _ip.Text.Trim(), port = (int)_port.Value, password = _password.Text });
 
             if (!connected.ok)
             {
@@ -655,7 +655,7 @@ public sealed class DeviceEditForm : Form
                 return;
             }
 
-            ZkResult<StandaloneBridge.Models.DeviceInfo> info = await _session.GetInfoAsync();
+            ZkResult<DeviceInfo> info = await _session.GetInfoAsync();
             // "unavailable" and "—" are the placeholders CopySerialBtn_Click refuses to copy;
             // changing one text means changing both.
             _infoSerial.Text = info.ok ? info.data!.serialNumber : "unavailable";
@@ -723,7 +723,7 @@ public sealed class DeviceEditForm : Form
     private async void SetTimeBtn_Click(object? sender, EventArgs e)
         => await RunDeviceActionAsync("Set Date & Time", () => _session!.SetTimeAsync(new TimeRequest { time = null }));
 
-    private async System.Threading.Tasks.Task RunDeviceActionAsync(string label, Func<System.Threading.Tasks.Task<ZkResult<bool>>> action)
+    private async Task RunDeviceActionAsync(string label, Func<Task<ZkResult<bool>>> action)
     {
         if (_session is null)
             return;
@@ -755,7 +755,7 @@ public sealed class DeviceEditForm : Form
         {
             // The users are read before asking for a file name, so a failed read never opens the save
             // dialog.
-            ZkResult<List<StandaloneBridge.Models.UserEntry>> result = await _session.GetUsersAsync();
+            ZkResult<List<UserEntry>> result = await _session.GetUsersAsync();
             if (!result.ok)
             {
                 _actionResult.ForeColor = Theme.Danger;
@@ -780,7 +780,7 @@ public sealed class DeviceEditForm : Form
             sb.AppendLine("EnrollNumber,Name,Password,Privilege,Enabled,CardNumber");
             // Text fields go through CsvEscape: a,b becomes "a,b" and 5"x becomes "5""x"; a missing
             // card number is written as an empty field.
-            foreach (StandaloneBridge.Models.UserEntry u in result.data!)
+            foreach (UserEntry u in result.data!)
                 sb.AppendLine(string.Join(",",
                     u.enrollNumber,
                     CsvEscape(u.name),
