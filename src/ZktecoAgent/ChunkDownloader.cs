@@ -77,7 +77,7 @@ public static class ChunkDownloader
                 stop.Token.ThrowIfCancellationRequested();
                 int i;
                 lock (gate) { if (queue.Count == 0) return; i = queue.Dequeue(); }
-                long start = (long)i * Chunk, len = Math.Min(Chunk, total - start);
+                long start = i * Chunk, len = Math.Min(Chunk, total - start);
 
                 // Full-transaction retry: bounded retries with backoff, and a persistent
                 // failure surfaces as a real error instead of an indefinite silent stall.

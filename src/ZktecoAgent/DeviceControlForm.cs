@@ -557,7 +557,7 @@ public sealed class DeviceControlForm : Form
     {
         if (!await EnsureConnectedAsync()) return ZkResult<bool>.Failure("Not connected");
         using var ofd = new OpenFileDialog { Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*" };
-        if (ofd.ShowDialog(this) != DialogResult.OK) return (object)"Cancelled.";
+        if (ofd.ShowDialog(this) != DialogResult.OK) return "Cancelled.";
 
         // Each line is trimmed, which also strips leading and trailing spaces from the first and
         // last fields.
@@ -565,7 +565,7 @@ public sealed class DeviceControlForm : Form
             .Select(l => l.Trim())
             .Where(l => l.Length > 0 && !l.StartsWith("#"))
             .ToList();
-        if (rows.Count == 0) return (object)"File has no data rows.";
+        if (rows.Count == 0) return "File has no data rows.";
         // The header is recognised by its prefix, ignoring case. A file without it has every row
         // treated as data.
         var data = rows[0].StartsWith("EnrollNumber", StringComparison.OrdinalIgnoreCase)
@@ -595,7 +595,7 @@ public sealed class DeviceControlForm : Form
             var r = await _session.SetUserAsync(user);
             if (r.ok) applied++; else failed++;
         }
-        return (object)$"Applied {applied} user(s) to the device" + (failed > 0 ? $", {failed} row(s) failed" : "") + ".";
+        return $"Applied {applied} user(s) to the device" + (failed > 0 ? $", {failed} row(s) failed" : "") + ".";
     });
 
     private void DownloadSampleClick(object? sender, EventArgs e)
@@ -642,7 +642,7 @@ public sealed class DeviceControlForm : Form
         if (!await EnsureConnectedAsync()) return ZkResult<bool>.Failure("Not connected");
         var enroll = (int)_sampleEnroll.Value;
         using var ofd = new OpenFileDialog { Filter = "Template files (*.tmpl)|*.tmpl|All files (*.*)|*.*" };
-        if (ofd.ShowDialog(this) != DialogResult.OK) return (object)"Cancelled.";
+        if (ofd.ShowDialog(this) != DialogResult.OK) return "Cancelled.";
         // The file content is not checked here. Whether it is a valid template is left to the
         // device call's result.
         var data = File.ReadAllText(ofd.FileName);
@@ -741,11 +741,11 @@ public sealed class DeviceControlForm : Form
 
     private void PullNamesClick(object? sender, EventArgs e) => RunAsync("Pull Names from Device", async () =>
     {
-        if (!await EnsureConnectedAsync()) return (object)"Not connected.";
+        if (!await EnsureConnectedAsync()) return "Not connected.";
         var sn = await EnsureSerialNumberAsync();
-        if (sn == null) return (object)"Device serial number unknown — device info unavailable.";
+        if (sn == null) return "Device serial number unknown — device info unavailable.";
         if (!HasGateway && !HasDirectDb)
-            return (object)"Set up either the database connection or the attendance-portal.example gateway first.";
+            return "Set up either the database connection or the attendance-portal.example gateway first.";
 
         // Pull names from device
         var users = await _session.GetUsersAsync();
