@@ -67,16 +67,14 @@ public static class AgentUpdater
     /// </summary>
     public static Task<UpdateCheckResult> CheckAndApplyAsync(Action? beforeRestart = null)
     {
-        Task<UpdateCheckResult> run;
         lock (RunGate)
         {
             // While a run is in progress, callers get that same task and their own beforeRestart
             // is ignored. A finished run is replaced, so a later call starts a fresh check.
-            run = _running is { IsCompleted: false }
+            return _running is { IsCompleted: false }
                 ? _running
                 : _running = RunAsync(beforeRestart);
         }
-        return run;
     }
 
     private static async Task<UpdateCheckResult> RunAsync(Action? beforeRestart)
